@@ -168,7 +168,7 @@ public class ZipController : MonoBehaviour
             System.Diagnostics.Process process = new System.Diagnostics.Process();
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
             processStartInfo.FileName = "unzip";
-            processStartInfo.Arguments = "\"" + EscapeArgument(zipFilePath) + "\" -d \"" + EscapeArgument(ExtractFolderPath) + "\"";
+            processStartInfo.Arguments = "-o \"" + EscapeArgument(zipFilePath) + "\" -d \"" + EscapeArgument(ExtractFolderPath) + "\"";
             processStartInfo.RedirectStandardOutput = true;
             processStartInfo.RedirectStandardError = true;
             processStartInfo.UseShellExecute = false;

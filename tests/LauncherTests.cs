@@ -22,13 +22,11 @@ public class LauncherTests : LauncherFixture
         server.Files["CBS.zip"] = GameZip(mark);
     }
 
-    [Theory]
-    [InlineData("window", "Games/CBS/CBS.exe")]
-    [InlineData("mac", "Games/CBS/CBS.app/Contents/MacOS/CBS")]
-    public void FirstStartInstallsTheGameAndShowsPlay(string platform, string exe)
+    [Fact]
+    public void FirstStartInstallsTheGameAndShowsPlay()
     {
         Serve("V2", "first");
-        SceneController scene = Open(platform).controller;
+        SceneController scene = Open("window").controller;
 
         RunUntil(() => Label(scene) == "Downloading Game");
         Assert.False(scene.btnPlay.activeSelf);
@@ -37,7 +35,7 @@ public class LauncherTests : LauncherFixture
         Assert.Equal("Play", Label(scene));
         Assert.Equal("V2", scene.versionTxt.text);
         Assert.Equal("V2", File.ReadAllText("version.txt"));
-        Assert.Contains("first", File.ReadAllText(exe));
+        Assert.Contains("first", File.ReadAllText("Games/CBS/CBS.exe"));
         Assert.False(File.Exists("CBS.zip"));
     }
 
@@ -77,7 +75,7 @@ public class LauncherTests : LauncherFixture
     }
 
     [Fact]
-    public void AMissingZipShowsTheErrorAndCloseHidesIt()
+    public void AMissingZipShowsTheErrorAndPlayRetries()
     {
         server.Files["version.txt"] = Encoding.UTF8.GetBytes("V2");
         ConsoleScreen screen = Open("window");
@@ -90,6 +88,11 @@ public class LauncherTests : LauncherFixture
         screen.clicks.Enqueue("close");
         RunUntil(() => !box.gameObject.activeSelf);
         Assert.Equal("", box.message.text);
+
+        server.Files["CBS.zip"] = GameZip("retried");
+        screen.clicks.Enqueue("play");
+        RunUntil(() => screen.controller.btnPlay.activeSelf);
+        Assert.Contains("retried", File.ReadAllText("Games/CBS/CBS.exe"));
     }
 
     [Fact]

@@ -122,7 +122,7 @@ namespace UnityEngine.Networking
 
         public void Dispose()
         {
-            cancel.Cancel();
+            Abort();
         }
     }
 }

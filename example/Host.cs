@@ -76,7 +76,11 @@ public class ConsoleScreen : MonoBehaviour
             if (click == "play")
                 controller.PlayOnClick();
             else if (click == "fix")
-                controller.FixedGameCBS();
+            {
+                // A button that is not interactable takes no click
+                if (controller.btnFixed.interactable)
+                    controller.FixedGameCBS();
+            }
             else if (click == "close")
                 controller.messageBox.Close();
             else if (click == "compress" && controller.targetPlatform == TargetPlatform.window)
@@ -90,10 +94,11 @@ public class ConsoleScreen : MonoBehaviour
         }
 
         GameObject box = controller.messageBox.gameObject;
-        string screen = string.Format("[Play: {0}{1}] version: {2} | {3} | slider: {4:0.00}{5}",
+        string screen = string.Format("[Play: {0}{1}] version: {2} | {3} | slider: {4:0.00}{5}{6}",
             controller.btnPlay.GetComponentInChildren<TMP_Text>().text, controller.btnPlay.activeSelf ? "" : " (hidden)",
             controller.versionTxt.text, controller.processTxt.text, controller.sliderProcess.value,
-            box.activeSelf ? " | message: " + controller.messageBox.message.text : "");
+            box.activeSelf ? " | message: " + controller.messageBox.message.text : "",
+            controller.btnFixed.interactable ? "" : " | Fix disabled");
         if (screen != shown)
             Console.WriteLine(shown = screen);
     }

@@ -234,6 +234,7 @@ public class SceneController : MonoBehaviour
             if (www.result != UnityWebRequest.Result.Success)
             {
                 UnityEngine.Debug.LogError("Download failed: " + www.error);
+                messageBox.Show("Download failed: " + www.error);
                 yield break;
             }
             else
@@ -257,7 +258,7 @@ public class SceneController : MonoBehaviour
 
         webRequest.SendWebRequest();
 
-        while (!webRequest.downloadHandler.isDone)
+        while (!webRequest.isDone)
         {
             sliderProcess.value = webRequest.downloadProgress;
             processTxt.text = "Downloading..." + ((int)(webRequest.downloadProgress * 100)).ToString() + "%";
@@ -268,6 +269,9 @@ public class SceneController : MonoBehaviour
         {
             Status = LauncherStatus.failed;
             messageBox.Show("Error installing game files: " + webRequest.error);
+            btnFixed.interactable = true;
+            webRequest.Dispose();
+            webRequest = null;
         }
         else
         {
@@ -368,6 +372,7 @@ public class SceneController : MonoBehaviour
                 catch(Exception e)
                 {
                     UnityEngine.Debug.Log(e.Message);
+                    messageBox.Show(e.Message);
                 }
             }
             else

@@ -193,6 +193,7 @@ public class ZipController : MonoBehaviour
                 process.WaitForExit();
 
                 Content = string.Format("Complete");
+                startExtract = false;
             }
         });
     }

@@ -58,6 +58,7 @@ namespace UnityEngine.Networking
         readonly string url;
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         long received, length;
+        volatile bool done;
 
         public DownloadHandler downloadHandler = new DownloadHandler();
         public bool useHttpContinue;
@@ -73,6 +74,8 @@ namespace UnityEngine.Networking
         {
             return new UnityWebRequest(url);
         }
+
+        public bool isDone => done;
 
         public float downloadProgress => length > 0 ? (float)Interlocked.Read(ref received) / length : 0;
 
@@ -90,6 +93,7 @@ namespace UnityEngine.Networking
                 {
                     error = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
                     result = Result.ProtocolError;
+                    downloadHandler.Finish();
                     return;
                 }
                 length = response.Content.Headers.ContentLength ?? 0;
@@ -103,15 +107,17 @@ namespace UnityEngine.Networking
                     Interlocked.Add(ref received, read);
                 }
                 result = Result.Success;
+                downloadHandler.Finish();
             }
             catch (Exception e)
             {
+                // The body never came whole: the download handler is not done
                 error = cancel.IsCancellationRequested ? "Request aborted" : e.Message;
                 result = Result.ConnectionError;
             }
             finally
             {
-                downloadHandler.Finish();
+                done = true;
             }
         }
 

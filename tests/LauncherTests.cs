@@ -85,6 +85,7 @@ public class LauncherTests : LauncherFixture
 
         Assert.Equal("Update Failed - Retry", Label(screen.controller));
         Assert.Equal("Error installing game files: HTTP/1.1 404 Not Found", box.message.text);
+        Assert.True(screen.controller.btnFixed.interactable);
         screen.clicks.Enqueue("close");
         RunUntil(() => !box.gameObject.activeSelf);
         Assert.Equal("", box.message.text);
@@ -93,6 +94,21 @@ public class LauncherTests : LauncherFixture
         screen.clicks.Enqueue("play");
         RunUntil(() => screen.controller.btnPlay.activeSelf);
         Assert.Contains("retried", File.ReadAllText("Games/CBS/CBS.exe"));
+    }
+
+    [Fact]
+    public void ALostConnectionEndsTheDownloadWithTheError()
+    {
+        server.Files["version.txt"] = Encoding.UTF8.GetBytes("V2");
+        server.Files["CBS.zip"] = null;
+        SceneController scene = Open("window").controller;
+        RunUntil(() => scene.sliderProcess.value > 0);
+
+        server.Dispose();
+
+        RunUntil(() => scene.messageBox.gameObject.activeSelf);
+        Assert.Equal("Update Failed - Retry", Label(scene));
+        Assert.StartsWith("Error installing game files: ", scene.messageBox.message.text);
     }
 
     [Fact]

@@ -261,7 +261,7 @@ public class SceneController : MonoBehaviour
         while (!webRequest.isDone)
         {
             sliderProcess.value = webRequest.downloadProgress;
-            processTxt.text = "Downloading..." + ((int)(webRequest.downloadProgress * 100)).ToString() + "%";
+            processTxt.text = "Downloading..." + (int)(webRequest.downloadProgress * 100) + "%";
             yield return null;
         }
 

@@ -71,7 +71,7 @@ public class ZipController : MonoBehaviour
                 {
                     if (e.EventType == ZipProgressEventType.Saving_BeforeWriteEntry)
                     {
-                        Process = (((float)e.EntriesSaved) / ((float)e.EntriesTotal)) * 100;
+                        Process = ((float)e.EntriesSaved / e.EntriesTotal) * 100;
                         Content = string.Format("Compressing: {0}%", Process);
                     }
                 };
@@ -101,13 +101,13 @@ public class ZipController : MonoBehaviour
              {
                  Directory.Delete(ExtractFolderPath, true);
              }
-             using (ZipFile zip = Ionic.Zip.ZipFile.Read(zipFilePath))
+             using (ZipFile zip = ZipFile.Read(zipFilePath))
              {
                  zip.ExtractProgress += (sender, e) =>
                  {
                      if (e.EventType == ZipProgressEventType.Extracting_EntryBytesWritten)
                      {
-                         Process = ((float)e.BytesTransferred / (float)e.TotalBytesToTransfer) * 100;
+                         Process = ((float)e.BytesTransferred / e.TotalBytesToTransfer) * 100;
                          Content = "Extracting: " + e.CurrentEntry.FileName;
                      }
                  };
@@ -147,7 +147,7 @@ public class ZipController : MonoBehaviour
             process.BeginErrorReadLine();
             process.WaitForExit();
 
-            Content = string.Format("Complete");
+            Content = "Complete";
         }
     }
 
@@ -192,7 +192,7 @@ public class ZipController : MonoBehaviour
                 process.BeginErrorReadLine();
                 process.WaitForExit();
 
-                Content = string.Format("Complete");
+                Content = "Complete";
                 startExtract = false;
             }
         });

@@ -58,7 +58,7 @@ public class ZipController : MonoBehaviour
 
     public async void CompressFolder()
     {
-        await Task.WhenAll(ZipAsync());
+        await ZipAsync();
     }
 
     private async Task ZipAsync()
@@ -85,7 +85,7 @@ public class ZipController : MonoBehaviour
     public async void DecompressZipFile()
     {
         UnityEngine.Debug.Log("Start Decompress");
-        await Task.WhenAll(UnzipAsync());
+        await UnzipAsync();
         if (SceneController.instance != null)
         {
             SceneController.instance.CallBackDecompress();
@@ -153,7 +153,7 @@ public class ZipController : MonoBehaviour
 
     public async void UnzipFileMacOS()
     {
-        await Task.Run(() => { return TaskUnzipFileMacOS(); });
+        await TaskUnzipFileMacOS();
 
         if (SceneController.instance != null)
         {

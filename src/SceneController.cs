@@ -295,16 +295,16 @@ public class SceneController : MonoBehaviour
     }
 
     // Install Game
-    public void InstallGameFiles(bool _isUpdate, string onlineVS)
+    public void InstallGameFiles(bool isUpdate, string version)
     {
-        if (_isUpdate)
+        if (isUpdate)
         {
             Status = LauncherStatus.downloadingUpdate;
         }
         else
         {
             Status = LauncherStatus.downloadingGame;
-            versionTxt.text = onlineVS;
+            versionTxt.text = version;
         }
        
         if(targetPlatform == TargetPlatform.window)
